@@ -1,0 +1,21 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+// Starts a built program as its caller does: arguments, a working folder, standard input and output.
+internal static class Programs {
+    internal static string Folder() {
+        string folder = Path.Combine(Path.GetTempPath(), "renvorio-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+    internal static Tuple<int, string> Run(string program, string arguments, string folder, string input = "") {
+        var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program + ".exe"), arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = folder };
+        using (Process process = Process.Start(info)) {
+            process.StandardInput.Write(input); process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return Tuple.Create(process.ExitCode, output);
+        }
+    }
+}
