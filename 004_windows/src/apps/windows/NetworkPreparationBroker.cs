@@ -62,7 +62,7 @@ internal static class NetworkPreparationBroker
                     if (worker == null || parentLine.IsCompleted) return 1;
                     long created = NetworkPreparationPeer.Created(worker);
                     IAsyncResult accept = server.BeginWaitForConnection(null, null);
-                    using (WaitHandle acceptWait = accept.AsyncWaitHandle)
+                    WaitHandle acceptWait = accept.AsyncWaitHandle;
                     {
                         while (!acceptWait.WaitOne(50))
                         {
