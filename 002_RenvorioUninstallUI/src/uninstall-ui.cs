@@ -176,6 +176,8 @@ static class InstallerUI
       var preflight = setupArgs.FirstOrDefault(arg => arg.StartsWith("/UPDATEPREFLIGHT=", StringComparison.Ordinal));
       var install = setupArgs.FirstOrDefault(arg => arg.StartsWith("/UPDATEINSTALL=", StringComparison.Ordinal));
       var recover = setupArgs.FirstOrDefault(arg => arg.StartsWith("/UPDATERECOVER=", StringComparison.Ordinal));
+      var handoff = setupArgs.FirstOrDefault(arg => arg.StartsWith("/UPDATEHANDOFF=", StringComparison.Ordinal));
+      if (handoff != null) return UpdateHandoff.Run(handoff.Substring(15));
       recoverUpdate = !Uninstall && recover != null;
       preflightOnly = !Uninstall && preflight != null;
       updateReceipt = preflightOnly ? preflight.Substring(17) : recoverUpdate ? recover.Substring(15)
