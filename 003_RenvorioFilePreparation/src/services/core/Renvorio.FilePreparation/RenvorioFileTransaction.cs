@@ -360,6 +360,7 @@ public static class RenvorioFileTransaction
         SafeFileHandle destination = null;
         SafeFileHandle temp = null;
         bool published = false;
+        bool replaced = false;
         try {
             string lockPath = null;
             if (!recoverLock) {
@@ -499,6 +500,7 @@ public static class RenvorioFileTransaction
             }
             if (destination != null) {
                 Remove(destination);
+                replaced = true;
                 oldStream.Dispose();
                 oldStream = null;
                 destination.Dispose();
@@ -509,7 +511,7 @@ public static class RenvorioFileTransaction
                 published = true;
             }
         } finally {
-            if (temp != null && !temp.IsInvalid && !temp.IsClosed && !published) {
+            if (temp != null && !temp.IsInvalid && !temp.IsClosed && !published && !replaced) {
                 try { Remove(temp); } catch { }
             }
             if (tempStream != null) tempStream.Dispose();
