@@ -95,7 +95,7 @@ static class UpdateHandoff
     public static int Run(string contextPath)
     {
         string receiptPath = null, installRoot = null, installer = null, preflight = null;
-        bool installerMayHaveRun = false;
+        bool installerMayHaveRun = false, waiting = false;
         try
         {
             AssertPath(contextPath);
@@ -171,6 +171,7 @@ static class UpdateHandoff
                         Path.Combine(installRoot, "Renvorio.exe")))
                     throw new IOException("UPDATE_INSTALL_PATH_INVALID");
                 Receipt(receiptPath, "waiting", "");
+                waiting = true;
                 DateTime deadline = DateTime.UtcNow.AddSeconds(60);
                 while (true)
                 {
@@ -238,6 +239,9 @@ static class UpdateHandoff
                     try { Receipt(receiptPath, "failed", "UPDATE_ROLLBACK_FAILED"); }
                     catch { }
                 }
+            else if (waiting)
+                try { Receipt(receiptPath, "failed", code); }
+                catch { }
             return 3;
         }
     }
