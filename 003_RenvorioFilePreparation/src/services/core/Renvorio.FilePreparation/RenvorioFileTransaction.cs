@@ -114,7 +114,7 @@ public static class RenvorioFileTransaction
     private static void Pin(string directory, bool create, List<SafeFileHandle> pins)
     {
         var handle = CreateFile(directory, 0x00000081, 0x00000003, IntPtr.Zero, 0x00000003,
-            0x02000000 | OpenReparse, IntPtr.Zero);
+            BackupSemantics | OpenReparse, IntPtr.Zero);
         if (handle.IsInvalid) {
             var error = Marshal.GetLastWin32Error();
             handle.Dispose();
@@ -124,7 +124,7 @@ public static class RenvorioFileTransaction
                 throw WinError();
             }
             handle = CreateFile(directory, 0x00000081, 0x00000003, IntPtr.Zero, 0x00000003,
-                0x02000000 | OpenReparse, IntPtr.Zero);
+                BackupSemantics | OpenReparse, IntPtr.Zero);
             if (handle.IsInvalid) {
                 var failure = WinError();
                 handle.Dispose();
@@ -169,7 +169,7 @@ public static class RenvorioFileTransaction
     {
         uint needed = 0;
         GetKernelObjectSecurity(handle, 4, null, 0, out needed);
-        if (needed == 0 || needed > Delete) throw Failure("UNSAFE_PERMISSIONS");
+        if (needed == 0 || needed > 65536) throw Failure("UNSAFE_PERMISSIONS");
         var bytes = new byte[(int)needed];
         if (!GetKernelObjectSecurity(handle, 4, bytes, needed, out needed)) {
             throw Failure("UNSAFE_PERMISSIONS");
@@ -427,10 +427,10 @@ public static class RenvorioFileTransaction
                     throw;
                 }
             }
-            var temporaryName = cleanup
+            var destinationName = cleanup
                 ? ".renvorio-" + token + ".tmp"
                 : parts[parts.Length - 1];
-            var destinationPath = Path.Combine(target, temporaryName);
+            var destinationPath = Path.Combine(target, destinationName);
             output.WriteLine("{\"state\":\"locked\"}");
             output.Flush();
             if (input.ReadByte() != 1) throw Failure("CANCELLED");
