@@ -85,8 +85,7 @@ static class InstallerUI
   }
 
   static string Resource(string name) {
-    var strm = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
-    using (var stream = new StreamReader(strm)) return stream.ReadToEnd();
+    using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(name))) return reader.ReadToEnd();
   }
 
   static string Setting(string name) {
@@ -94,8 +93,7 @@ static class InstallerUI
   }
 
   static void Extract(string resource, string path) {
-    var strm = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
-    using (var stream = strm) using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write)) stream.CopyTo(output);
+    using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource)) using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write)) stream.CopyTo(output);
   }
 
   static string Quote(string value) {
@@ -215,10 +213,10 @@ static class InstallerUI
       window.Width = Math.Min(window.Width, SystemParameters.WorkArea.Width - 24.0);
       window.Height = Math.Min(window.Height, SystemParameters.WorkArea.Height - 24.0);
       using (var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("icon")) {
-        var d = new IconBitmapDecoder(icon, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-        var f = d.Frames.OrderByDescending(p => p.PixelWidth).First();
-        El<Image>("BrandIcon").Source = f;
-        window.Icon = f;
+        var decoder = new IconBitmapDecoder(icon, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+        var frame = decoder.Frames.OrderByDescending(candidate => candidate.PixelWidth).First();
+        El<Image>("BrandIcon").Source = frame;
+        window.Icon = frame;
       }
       SetupText();
       RefreshLanguagePicker();
