@@ -62,14 +62,11 @@ internal static class NetworkPreparationBroker
                     if (worker == null || parentLine.IsCompleted) return 1;
                     long created = NetworkPreparationPeer.Created(worker);
                     IAsyncResult accept = server.BeginWaitForConnection(null, null);
-                    WaitHandle acceptWait = accept.AsyncWaitHandle;
+                    while (!accept.AsyncWaitHandle.WaitOne(50))
                     {
-                        while (!acceptWait.WaitOne(50))
-                        {
-                            if (parentLine.IsCompleted || worker.HasExited || wait.ElapsedMilliseconds > 90000) return 1;
-                        }
-                        server.EndWaitForConnection(accept);
+                        if (parentLine.IsCompleted || worker.HasExited || wait.ElapsedMilliseconds > 90000) return 1;
                     }
+                    server.EndWaitForConnection(accept);
                     NetworkPreparationPeer.Verify(server, worker, created, true);
                     using (StreamReader reader = NetworkPreparationPeer.Reader(server))
                     using (StreamWriter writer = NetworkPreparationPeer.Writer(server))
@@ -159,7 +156,7 @@ internal static class NetworkPreparationBroker
             }
             if (!responded && terminal.ElapsedMilliseconds > 30000) return 1;
             if (worker.HasExited && !workerLine.IsCompleted && !workerLine.Wait(1000)) return 1;
-            System.Threading.Thread.Sleep(10);
+            Thread.Sleep(10);
         }
     }
 }
